@@ -492,8 +492,8 @@ private static int[,] color_chips_L = new int[212, 3]
             date01 = DateTime.Now;
 
 
-            string PanelFileName = "lut3d_measure_sample.csv";
-            string TargetFileName = "lut3d_target_data.csv";
+            string PanelFileName = null;
+            string TargetFileName = null;
 
 
             if (args != null)
@@ -562,10 +562,10 @@ private static int[,] color_chips_L = new int[212, 3]
                 Console.WriteLine(" -->Target color gamut: sRGB");
             }
 
-            // These names replace any set earlier by -IFN or by the value after "-Gamut -1", so
-            // the files used always follow the pattern built from gamut and DBVth.
-            PanelFileName = "lut3d_measure_sample_" + gamut + DBVth + ".csv";
-            TargetFileName = "lut3d_target_data_" + gamut + DBVth + ".csv";
+            // A name given by -IFN or after "-Gamut -1" is kept; only where none is given do the
+            // files follow the pattern built from gamut and DBVth.
+            PanelFileName ??= "lut3d_measure_sample_" + gamut + DBVth + ".csv";
+            TargetFileName ??= "lut3d_target_data_" + gamut + DBVth + ".csv";
 
             if (LUT3Dmode == 1)
             {
@@ -867,6 +867,7 @@ private static int[,] color_chips_L = new int[212, 3]
                 }
             }
             lutW.Close();
+            Console.WriteLine(" -->Elapsed time: " + ExecDateDiff(date01, DateTime.Now) + " s");
 
         }
     }
