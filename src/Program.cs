@@ -482,7 +482,7 @@ private static int[,] color_chips_L = new int[212, 3]
         static void Main(string[] args)
         {
             Console.WriteLine("\nPanel Modeling ...\n");
-            int MOD = 1;
+            int MOD = 0;
             int Gamut = 0;// sRGB
             int LUT3Dmode = 0;
             string DBVth = "";
@@ -529,8 +529,8 @@ private static int[,] color_chips_L = new int[212, 3]
 
                     if (args[i] == "-MOD")
                     {
-                        // MOD selects the output: 0 is the RGB grid, 2 the 49 hue chips and 3 the
-                        // 212 lightness chips.
+                        // MOD selects the output: 0 (the default) is the RGB grid, 2 the 49 hue
+                        // chips and 3 the 212 lightness chips.
                         MOD = System.Convert.ToInt32(args[i + 1]);
                     }
 

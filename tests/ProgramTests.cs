@@ -57,6 +57,15 @@ namespace Gen3DLUT.Tests
         }
 
         [Fact]
+        public void WithoutModTheGridIsWritten()
+        {
+            Write("lut3d_measure_sample_sRGB.csv", Sample);
+            Run();
+
+            Assert.Equal(125, Rows("lut3d_target_data_sRGB.csv").Length);
+        }
+
+        [Fact]
         public void LutSize1WritesThe9x9x9GridOnStepsOf32()
         {
             Write("lut3d_measure_sample_sRGB.csv", Sample);
