@@ -599,7 +599,7 @@ private static int[,] color_chips_L = new int[212, 3]
             Console.WriteLine(" -->Loading data from " + PanelFileName);
             // The panel file may hold at most 4913 (17 * 17 * 17) rows; a further row throws an
             // index exception.
-            double[,] XYZ_ch02 = new double[4913, 3];
+            double[,] RGB_S = new double[4913, 3];
 
             double[,] XYZ_S = new double[4913, 3];
             lutReader = File.OpenText(PanelFileName);
@@ -617,9 +617,9 @@ private static int[,] color_chips_L = new int[212, 3]
                 if (ip.Length == 1)
                     ip = input.Split(new char[] { ',' });
 
-                XYZ_ch02[i1, 0] = double.Parse(ip[0]);
-                XYZ_ch02[i1, 1] = double.Parse(ip[1]);
-                XYZ_ch02[i1, 2] = double.Parse(ip[2]);
+                RGB_S[i1, 0] = double.Parse(ip[0]);
+                RGB_S[i1, 1] = double.Parse(ip[1]);
+                RGB_S[i1, 2] = double.Parse(ip[2]);
 
                 XYZ_S[i1, 0] = double.Parse(ip[3]);
                 XYZ_S[i1, 1] = double.Parse(ip[4]);
