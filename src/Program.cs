@@ -343,9 +343,9 @@ private static int[,] color_chips_L = new int[212, 3]
         {
             double dR, dG, dB;
 
-            dR = (double)sR / 255.0d;
-            dG = (double)sG / 255;
-            dB = (double)sB / 255;
+            dR = sR / 255.0d;
+            dG = sG / 255.0d;
+            dB = sB / 255.0d;
 
 
             // Piecewise sRGB decoding: values up to 0.04045 are linear, and above it a 2.4 power
@@ -395,9 +395,9 @@ private static int[,] color_chips_L = new int[212, 3]
         {
             double dR, dG, dB;
 
-            dR = (double)sR / 255.0d;
-            dG = (double)sG / 255;
-            dB = (double)sB / 255;
+            dR = sR / 255.0d;
+            dG = sG / 255.0d;
+            dB = sB / 255.0d;
 
 
             // The same sRGB transfer curve is applied here; only the matrix below differs from
@@ -446,9 +446,9 @@ private static int[,] color_chips_L = new int[212, 3]
         {
             double dR, dG, dB;
 
-            dR = (double)sR / 255.0d;
-            dG = (double)sG / 255;
-            dB = (double)sB / 255;
+            dR = sR / 255.0d;
+            dG = sG / 255.0d;
+            dB = sB / 255.0d;
 
 
             // Adobe RGB uses a pure power curve with gamma 563/256 = 2.19921875 and has no linear
@@ -699,9 +699,9 @@ private static int[,] color_chips_L = new int[212, 3]
                                 // The grid value is x * step clamped to 255. With 5 steps of 64
                                 // this gives 0, 64, 128, 192, 255 (4 * 64 = 256 becomes 255); with
                                 // 9 steps of 32 it gives 0..224 and then 255.
-                                int tR = (int)Math.Min((float)x * (float)Lut3DStep1, (float)255);
-                                int tG = (int)Math.Min((float)y * (float)Lut3DStep1, (float)255);
-                                int tB = (int)Math.Min((float)z * (float)Lut3DStep1, (float)255);
+                                int tR = Math.Min(x * Lut3DStep1, 255);
+                                int tG = Math.Min(y * Lut3DStep1, 255);
+                                int tB = Math.Min(z * Lut3DStep1, 255);
 
                                 // Each row of the target file must have exactly the grid RGB for
                                 // its position, in the same z-y-x order, with red changing
@@ -754,9 +754,9 @@ private static int[,] color_chips_L = new int[212, 3]
                     {
                         for (int x = 0; x < L_49; x++)
                         {
-                            int nr = (int)Math.Min((float)x * (float)Lut3DStep1, (float)255);
-                            int nb = (int)Math.Min((float)z * (float)Lut3DStep1, (float)255);
-                            int ng = (int)Math.Min((float)y * (float)Lut3DStep1, (float)255);
+                            int nr = Math.Min(x * Lut3DStep1, 255);
+                            int nb = Math.Min(z * Lut3DStep1, 255);
+                            int ng = Math.Min(y * Lut3DStep1, 255);
 
                             if (Gamut == 1)
                             {
@@ -804,9 +804,9 @@ private static int[,] color_chips_L = new int[212, 3]
                 i1 = 0;
                 for (int y = 0; y < L_49; y++)
                 {
-                    int tR = (int)Math.Min((float)color_chips_H[y, 0], (float)255);
-                    int tG = (int)Math.Min((float)color_chips_H[y, 1], (float)255);
-                    int tB = (int)Math.Min((float)color_chips_H[y, 2], (float)255);
+                    int tR = Math.Min(color_chips_H[y, 0], 255);
+                    int tG = Math.Min(color_chips_H[y, 1], 255);
+                    int tB = Math.Min(color_chips_H[y, 2], 255);
 
 
                     if (Gamut == 1)
@@ -841,9 +841,9 @@ private static int[,] color_chips_L = new int[212, 3]
                 i1 = 0;
                 for (int y = 0; y < L_49; y++)
                 {
-                    int tR = (int)Math.Min((float)color_chips_L[y, 0], (float)255);
-                    int tG = (int)Math.Min((float)color_chips_L[y, 1], (float)255);
-                    int tB = (int)Math.Min((float)color_chips_L[y, 2], (float)255);
+                    int tR = Math.Min(color_chips_L[y, 0], 255);
+                    int tG = Math.Min(color_chips_L[y, 1], 255);
+                    int tB = Math.Min(color_chips_L[y, 2], 255);
 
                     if (Gamut == 1)
                     {
