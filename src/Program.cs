@@ -472,11 +472,7 @@ private static int[,] color_chips_L = new int[212, 3]
         /// </summary>
         private static string ExecDateDiff(System.DateTime dateBegin, System.DateTime dateEnd)
         {
-            TimeSpan ts1 = new TimeSpan(dateBegin.Ticks);
-            TimeSpan ts2 = new TimeSpan(dateEnd.Ticks);
-            TimeSpan ts3 = ts1.Subtract(ts2).Duration();
-
-            return ts3.TotalSeconds.ToString("F3");
+            return dateBegin.Subtract(dateEnd).Duration().TotalSeconds.ToString("F3");
         }
 
         static void Main(string[] args)
@@ -487,9 +483,7 @@ private static int[,] color_chips_L = new int[212, 3]
             int LUT3Dmode = 0;
             string DBVth = "";
 
-            DateTime date01;
-
-            date01 = DateTime.Now;
+            DateTime date01 = DateTime.Now;
 
 
             string PanelFileName = null;
@@ -579,9 +573,7 @@ private static int[,] color_chips_L = new int[212, 3]
             }
 
             StreamReader lutReader = null;
-            bool file_exist = System.IO.File.Exists(PanelFileName);
-
-            if (file_exist == false)
+            if (!System.IO.File.Exists(PanelFileName))
             {
                 Console.WriteLine(" -->The sample data file doesn't exist. Please measure the panel at first.");
                 Console.WriteLine("Exit!");
@@ -655,8 +647,7 @@ private static int[,] color_chips_L = new int[212, 3]
             if (Gamut == -1)
             {
                 Console.WriteLine(" -->Loading target data from " + TargetFileName);
-                StreamReader lutR_tgt = null;
-                lutR_tgt = File.OpenText(TargetFileName);
+                StreamReader lutR_tgt = File.OpenText(TargetFileName);
                 double[,] CIE_S_Gamut = new double[LUT_CUBE_S, 6];
                 i1 = 0;
                 while ((input = lutR_tgt.ReadLine()) != null)
@@ -714,13 +705,9 @@ private static int[,] color_chips_L = new int[212, 3]
                                 }
 
                                 {
-                                    X = CIE_S_Gamut[i1, 3];
-                                    Y = CIE_S_Gamut[i1, 4];
-                                    Z = CIE_S_Gamut[i1, 5];
-
-                                    CIE_S[i1, 0] = X;
-                                    CIE_S[i1, 1] = Y;
-                                    CIE_S[i1, 2] = Z;
+                                    CIE_S[i1, 0] = CIE_S_Gamut[i1, 3];
+                                    CIE_S[i1, 1] = CIE_S_Gamut[i1, 4];
+                                    CIE_S[i1, 2] = CIE_S_Gamut[i1, 5];
                                 }
                                 i1++;
                             }
@@ -737,10 +724,9 @@ private static int[,] color_chips_L = new int[212, 3]
 
             // save target color data into file
             Console.WriteLine(" -->Saving target data into " + TargetFileName);
-            StreamWriter lutW = null;
             // The file is opened for overwrite before the mode is chosen, so a MOD other than 0, 2
             // or 3 leaves it empty.
-            lutW = new StreamWriter(TargetFileName, false);
+            StreamWriter lutW = new StreamWriter(TargetFileName, false);
 
             if (MOD == 0)
             {
